@@ -35,9 +35,13 @@ namespace ElteTo.Episerver.Tests
 
         public const string ApprovesStatistic = "%7B%22consents_approved%22%3A%5B%22cookie_cat_statistic%22%5D%2C%22consents_denied%22%3A%5B%22cookie_cat_marketing%22%5D%7D";
 
-        /// <summary>Replaces the COOKIE: settings with the given key, value pairs.</summary>
+        /// <summary>
+        /// Replaces the settings with the given key, value pairs, within a request: outside one
+        /// System.Web reads them anew on each access.
+        /// </summary>
         public static void Settings(params string[] keyValues)
         {
+            Request();
             NameValueCollection settings = ConfigurationManager.AppSettings;
             typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(settings, false);
