@@ -11,6 +11,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using ElteTo.Episerver;
+using ElteTo.Episerver.Models;
 using EPiServer.Editor;
 using EPiServer.Framework;
 using EPiServer.Framework.Web.Resources;
@@ -69,7 +70,7 @@ namespace Example
 
     public class HomeController : Controller
     {
-        public ActionResult Index(ConsentStatus status = ConsentStatus.Consent, string category = "cookie_cat_statistic")
+        public ActionResult Index(ConsentStatus status = ConsentStatus.Consent, string category = ElteToCategories.STATISTIC)
         {
             var resources = new RequiredClientResourceList();
             foreach (var registrator in Global.AddOnInstances<IClientResourceRegistrator>(typeof(ClientResourceRegistratorAttribute)))
