@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.Text.RegularExpressions;
 using EPiServer.ServiceLocation;
 
@@ -19,15 +20,18 @@ namespace ElteTo.Episerver
         protected Dictionary<string, string> CookieToCategories { get; set; }
         protected Dictionary<string, string> CookieRegexToCategories { get; set; }
 
+        // Request threads share this singleton, so every read and write of the two maps holds it.
+        private readonly object mappingLock = new object();
+
         public virtual List<string> CookieCategories { get; set; }
 
         protected virtual void RegisterCookiesFromConfiguration(string configname, string categoryname)
         {
             // An absent setting registers nothing for that category; for example, a value of
-            // "a,^b_" registers one exact name and one pattern.
+            // "a, ^b_," registers one exact name and one pattern; names are trimmed and empty ones skipped.
             if (ConfigurationManager.AppSettings[configname] != null)
             {
-                foreach (string cookie in ConfigurationManager.AppSettings[configname].Split(','))
+                foreach (string cookie in ConfigurationManager.AppSettings[configname].Split(',').Select(c => c.Trim()).Where(c => c != ""))
                 {
                     RegisterCookieInCategory(cookie, categoryname);
                 }
@@ -41,35 +45,41 @@ namespace ElteTo.Episerver
         /// </summary>
         public string FindCategoryForCookie(string CookieName)
         {
-            if (CookieToCategories.ContainsKey(CookieName.ToLower()))
+            lock (mappingLock)
             {
-                return CookieToCategories[CookieName.ToLower()];
-            }
-
-            foreach (var kv in CookieRegexToCategories)
-            {
-                // The first matching pattern in the dictionary's enumeration wins.
-                if (Regex.IsMatch(CookieName, kv.Key, RegexOptions.IgnoreCase))
+                if (CookieToCategories.ContainsKey(CookieName.ToLower()))
                 {
-                    CookieToCategories[CookieName.ToLower()] = kv.Value;
-
-                    return kv.Value;
+                    return CookieToCategories[CookieName.ToLower()];
                 }
-            }
 
-            return null;
+                foreach (var kv in CookieRegexToCategories)
+                {
+                    // The first matching pattern in the dictionary's enumeration wins.
+                    if (Regex.IsMatch(CookieName, kv.Key, RegexOptions.IgnoreCase))
+                    {
+                        CookieToCategories[CookieName.ToLower()] = kv.Value;
+
+                        return kv.Value;
+                    }
+                }
+
+                return null;
+            }
         }
 
         public void RegisterCookieInCategory(string CookieName, string Category)
         {
-            // Patterns keep their case as written, since matching ignores case anyway.
-            if (CookieName.StartsWith("^"))
+            lock (mappingLock)
             {
-                CookieRegexToCategories[CookieName] = Category;
-            }
-            else
-            {
-                CookieToCategories[CookieName.ToLower()] = Category;
+                // Patterns keep their case as written, since matching ignores case anyway.
+                if (CookieName.StartsWith("^"))
+                {
+                    CookieRegexToCategories[CookieName] = Category;
+                }
+                else
+                {
+                    CookieToCategories[CookieName.ToLower()] = Category;
+                }
             }
         }
 
@@ -79,13 +89,16 @@ namespace ElteTo.Episerver
         /// </summary>
         public void RemoveCookie(string Name)
         {
-            if (CookieToCategories.ContainsKey(Name.ToLower()))
+            lock (mappingLock)
             {
-                CookieToCategories.Remove(Name.ToLower());
-            }
-            else if (CookieRegexToCategories.ContainsKey(Name))
-            {
-                CookieRegexToCategories.Remove(Name);
+                if (CookieToCategories.ContainsKey(Name.ToLower()))
+                {
+                    CookieToCategories.Remove(Name.ToLower());
+                }
+                else if (CookieRegexToCategories.ContainsKey(Name))
+                {
+                    CookieRegexToCategories.Remove(Name);
+                }
             }
         }
 

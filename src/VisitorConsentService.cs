@@ -141,11 +141,18 @@ namespace ElteTo.Episerver
                 return null;
             }
 
-            // The value is URL-decoded before parsing, and invalid JSON makes DeserializeObject
-            // throw to the caller.
-            Consent c = JsonConvert.DeserializeObject<Consent>(HttpUtility.UrlDecode(cookie.Value));
+            // The value is URL-decoded before parsing; a value that is no consent record in JSON
+            // counts as no cookie.
+            try
+            {
+                Consent c = JsonConvert.DeserializeObject<Consent>(HttpUtility.UrlDecode(cookie.Value));
 
-            return c;
+                return c;
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
         }
 
         public bool IsUserExempt()
@@ -163,7 +170,7 @@ namespace ElteTo.Episerver
             foreach (string s in roles)
             {
                 var user = HttpContext.Current.User;
-                if (user.IsInRole(s))
+                if (user.IsInRole(s.Trim()))
                 {
                     return true;
                 }
@@ -184,9 +191,10 @@ namespace ElteTo.Episerver
                 return FallbackConsent;
             }
 
-            // Approval is checked before denial, so a category in both lists counts as approved.
-            if (consent.ConsentsApproved.Contains(Category)) { return true; }
-            if (consent.ConsentsDenied.Contains(Category)) { return false; }
+            // Approval is checked before denial, so a category in both lists counts as approved; a
+            // list missing from the JSON lists nothing.
+            if (consent.ConsentsApproved?.Contains(Category) == true) { return true; }
+            if (consent.ConsentsDenied?.Contains(Category) == true) { return false; }
 
             return FallbackConsent;
         }

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -113,6 +114,7 @@ namespace ElteTo.Episerver.Tests
 
             Assert.Equal(ElteToCategories.MARKETING, mapping.FindCategoryForCookie("_fbp"));
             Assert.Equal(ElteToCategories.MARKETING, mapping.FindCategoryForCookie("_ga_XYZ"));
+            Parallel.For(0, 100000, i => Assert.Equal(ElteToCategories.MARKETING, mapping.FindCategoryForCookie("_ga_" + i)));
             mapping.RegisterCookieInCategory("language", ElteToCategories.FUNCTIONAL);
             Assert.Equal(ElteToCategories.FUNCTIONAL, mapping.FindCategoryForCookie("language"));
             mapping.RemoveCookie("language");
@@ -129,6 +131,11 @@ namespace ElteTo.Episerver.Tests
             Assert.True(consent.ConsentsToCookie("_ga"));
             Assert.False(consent.ConsentsToCookie("_fbp"));
             Assert.False(consent.IsUserExempt());
+
+            Site.Request(consent: "{\"consents_approved\":[\"cookie_cat_statistic\"]}");
+            Assert.False(consent.ConsentsToCookie("_fbp"));
+            Site.Request(consent: "{not json");
+            Assert.False(consent.ConsentsToCookie("_ga"));
         }
 
         [Fact]

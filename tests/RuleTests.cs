@@ -9,7 +9,6 @@ using ElteTo.Episerver.Models;
 using ElteTo.Episerver.UI;
 using EPiServer.Editor;
 using EPiServer.ServiceLocation;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace ElteTo.Episerver.Tests
@@ -66,15 +65,6 @@ namespace ElteTo.Episerver.Tests
             Site.Request(consent: Mixed);
             Assert.True(VisitorConsentService.Current.ConsentsToCookie("unmapped"));
             Assert.False(VisitorConsentService.Current.ConsentsToCookie("_fbp"));
-        }
-
-        [Fact]
-        public void InvalidJsonReachesTheCaller()
-        {
-            Site.Settings();
-            Site.Request(consent: "{not json");
-
-            Assert.ThrowsAny<JsonException>(() => VisitorConsentService.Current.ConsentsToCategory(ElteToCategories.STATISTIC));
         }
 
         [Fact]
@@ -162,8 +152,8 @@ namespace ElteTo.Episerver.Tests
         [Fact]
         public void FailureIsLoggedNotThrown()
         {
-            Site.Settings("COOKIE:CONSENT:STATISTIC", "_ga");
-            HttpContext context = RequestSending("ElteToConsent");
+            Site.Settings("COOKIE:CONSENT:STATISTIC", "^_ga(");
+            HttpContext context = RequestSending("_fbp");
             TextWriter error = Console.Error;
             var log = new StringWriter();
             Console.SetError(log);
