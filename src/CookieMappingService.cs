@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Text.RegularExpressions;
+using ElteTo.Episerver.Models;
 using EPiServer.ServiceLocation;
 
 namespace ElteTo.Episerver
@@ -108,19 +109,19 @@ namespace ElteTo.Episerver
             CookieRegexToCategories = new Dictionary<string, string>();
             CookieCategories = new List<string>();
 
-            CookieCategories.Add("cookie_cat_necessary");
-            CookieCategories.Add("cookie_cat_functional");
-            CookieCategories.Add("cookie_cat_marketing");
-            CookieCategories.Add("cookie_cat_statistic");
-            CookieCategories.Add("cookie_cat_misc");
+            CookieCategories.Add(ElteToCategories.NECESSARY);
+            CookieCategories.Add(ElteToCategories.FUNCTIONAL);
+            CookieCategories.Add(ElteToCategories.MARKETING);
+            CookieCategories.Add(ElteToCategories.STATISTIC);
+            CookieCategories.Add(ElteToCategories.MISC);
 
             // Later registrations overwrite earlier ones, so a name listed under both NECESSARY
             // and MISC ends up in cookie_cat_misc.
-            RegisterCookiesFromConfiguration("COOKIE:CONSENT:NECESSARY", "cookie_cat_necessary");
-            RegisterCookiesFromConfiguration("COOKIE:CONSENT:FUNCTIONAL", "cookie_cat_functional");
-            RegisterCookiesFromConfiguration("COOKIE:CONSENT:MARKETING", "cookie_cat_marketing");
-            RegisterCookiesFromConfiguration("COOKIE:CONSENT:STATISTIC", "cookie_cat_statistic");
-            RegisterCookiesFromConfiguration("COOKIE:CONSENT:MISC", "cookie_cat_misc");
+            RegisterCookiesFromConfiguration("COOKIE:CONSENT:NECESSARY", ElteToCategories.NECESSARY);
+            RegisterCookiesFromConfiguration("COOKIE:CONSENT:FUNCTIONAL", ElteToCategories.FUNCTIONAL);
+            RegisterCookiesFromConfiguration("COOKIE:CONSENT:MARKETING", ElteToCategories.MARKETING);
+            RegisterCookiesFromConfiguration("COOKIE:CONSENT:STATISTIC", ElteToCategories.STATISTIC);
+            RegisterCookiesFromConfiguration("COOKIE:CONSENT:MISC", ElteToCategories.MISC);
         }
     }
 }

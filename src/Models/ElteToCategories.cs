@@ -1,6 +1,6 @@
 /*
- * Keys of the five cookie categories; they must equal the keys used by CookieMappingService and
- * the consent record.
+ * Keys of the five cookie categories, under which CookieMappingService registers cookies; they
+ * must equal the keys in the consent record.
  */
 namespace ElteTo.Episerver.Models
 {
