@@ -33,7 +33,7 @@ namespace ElteTo.Episerver
         /// </summary>
         public void InitializeHttpEvents(HttpApplication application)
         {
-            application.EndRequest += new EventHandler(Application_EndRequest);
+            application.EndRequest += Application_EndRequest;
         }
 
         void Application_EndRequest(object sender, EventArgs e)
@@ -60,8 +60,7 @@ namespace ElteTo.Episerver
                 foreach (string key in scookies.AllKeys)
                 {
                     // A name the mapping service does not know is decided by FallbackConsent.
-                    bool consent = cs.ConsentsToCookie(key);
-                    if (!consent)
+                    if (!cs.ConsentsToCookie(key))
                     {
                         removeCookies.Add(key);
                     }
@@ -72,8 +71,7 @@ namespace ElteTo.Episerver
                 {
                     foreach (string key in rcookies.AllKeys)
                     {
-                        bool consent = cs.ConsentsToCookie(key);
-                        if (!consent)
+                        if (!cs.ConsentsToCookie(key))
                         {
                             // An empty cookie that expired a day ago tells the browser to discard
                             // its stored cookie of that name.

@@ -145,9 +145,7 @@ namespace ElteTo.Episerver
             // counts as no cookie.
             try
             {
-                Consent c = JsonConvert.DeserializeObject<Consent>(HttpUtility.UrlDecode(cookie.Value));
-
-                return c;
+                return JsonConvert.DeserializeObject<Consent>(HttpUtility.UrlDecode(cookie.Value));
             }
             catch (JsonException)
             {
@@ -169,8 +167,7 @@ namespace ElteTo.Episerver
             string[] roles = AllowCookiesForRoles.Split(',');
             foreach (string s in roles)
             {
-                var user = HttpContext.Current.User;
-                if (user.IsInRole(s.Trim()))
+                if (HttpContext.Current.User.IsInRole(s.Trim()))
                 {
                     return true;
                 }
