@@ -53,11 +53,11 @@ namespace ElteTo.Episerver
                     return;
                 }
 
-                HttpCookieCollection rcookies = app.Request.Cookies;
-                HttpCookieCollection scookies = app.Response.Cookies;
+                HttpCookieCollection requestCookies = app.Request.Cookies;
+                HttpCookieCollection responseCookies = app.Response.Cookies;
 
                 List<string> removeCookies = new List<string>();
-                foreach (string key in scookies.AllKeys)
+                foreach (string key in responseCookies.AllKeys)
                 {
                     // A name the mapping service does not know is decided by FallbackConsent.
                     if (!cs.ConsentsToCookie(key))
@@ -65,11 +65,11 @@ namespace ElteTo.Episerver
                         removeCookies.Add(key);
                     }
                 }
-                removeCookies.ForEach(s => scookies.Remove(s));
+                removeCookies.ForEach(s => responseCookies.Remove(s));
 
                 if (cs.ActivelyRemoveCookies)
                 {
-                    foreach (string key in rcookies.AllKeys)
+                    foreach (string key in requestCookies.AllKeys)
                     {
                         if (!cs.ConsentsToCookie(key))
                         {
@@ -78,7 +78,7 @@ namespace ElteTo.Episerver
                             HttpCookie ck = new HttpCookie(key);
                             ck.Expires = DateTime.Now.AddDays(-1);
 
-                            scookies.Add(ck);
+                            responseCookies.Add(ck);
                         }
                     }
                 }
